@@ -54,11 +54,11 @@ namespace PM25_in
                 /* fetch data from  service*/
                 fetchResult = Utility.GetHttpResponse("http://pm25.in/api/querys/all_cities.json?city=shanghai&token=YOUR_API_TOKEN");
 
-                // The service answers with an error object instead of an array; the run stops here
-                // without closing the connection opened above.
+                // The service answers with an error object instead of an array; the run stops here.
                 if (fetchResult.StartsWith("{\"error\":"))
                 {
                     Console.WriteLine("we accessed the service too much time in one hour");
+                    cn.Close();
                     return;
                 }
                 count++;
@@ -68,6 +68,7 @@ namespace PM25_in
             if (!fetchResult.EndsWith("]"))
             {
                 Console.WriteLine("can not get the right json response.");
+                cn.Close();
                 return;
             }
 
@@ -75,7 +76,17 @@ namespace PM25_in
             // rewrites "null" inside any string value.
             fetchResult = fetchResult.Replace("null", "0");
 
-            List<site> sites = JSON.parse<List<site>>(fetchResult);
+            List<site> sites;
+            try
+            {
+                sites = JSON.parse<List<site>>(fetchResult);
+            }
+            catch (Exception)
+            {
+                Console.WriteLine("can not get the right json response.");
+                cn.Close();
+                return;
+            }
             
             int SuccessCount = 0; 
             try
@@ -127,8 +138,7 @@ namespace PM25_in
                     // that differs from the maximum is still inserted.
                     if (maxTimePoint.Equals(thisTimePoint))
                     {
-                        // The reader stays open on this path, while the other path closes it
-                        // before the insert.
+                        reader.Close();
                         continue; /*当前记录已存在*/
                     }
                     else
@@ -144,13 +154,17 @@ namespace PM25_in
                     step3_1_InsertSingleStation(sites[i]);
                     SuccessCount++;
                 }
-                // Reached only when no OleDbException escaped the loop; one such error leaves the
+                // Reached only when no exception escaped the loop; one such error leaves the
                 // whole run marked failed.
                 lastFetchSuccessful = true;
             }
             catch (OleDbException ex)
             {
                 Console.WriteLine("Error: {0}", ex.Errors[0].Message);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Error: {0}", ex.Message);
             }
 
             cn.Close();

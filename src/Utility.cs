@@ -23,19 +23,19 @@ namespace PM25_in
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
                 req.Method = "GET";
 
-                HttpWebResponse res = (HttpWebResponse)req.GetResponse();
-
-                // Non-2xx statuses already throw inside GetResponse and land in the catch; this
-                // check only rejects other successful codes.
-                if (res.StatusCode.ToString() != "OK")
+                using (HttpWebResponse res = (HttpWebResponse)req.GetResponse())
                 {
-                    Console.WriteLine(res.StatusDescription.ToString());
-                    return "";
+                    // Non-2xx statuses already throw inside GetResponse and land in the catch; this
+                    // check only rejects other successful codes.
+                    if (res.StatusCode.ToString() != "OK")
+                    {
+                        Console.WriteLine(res.StatusDescription.ToString());
+                        return "";
+                    }
+                    StreamReader reader = new StreamReader(res.GetResponseStream(), Encoding.UTF8);
+
+                    strResult = reader.ReadToEnd();
                 }
-                StreamReader reader = new StreamReader(res.GetResponseStream(), Encoding.UTF8);
-
-                strResult = reader.ReadToEnd();
-
             }
             catch
             {

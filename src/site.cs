@@ -66,8 +66,7 @@ namespace PM25_in
     public static class JSON
     {
         /// <summary>
-        /// Throws a SerializationException when the text does not match T; runOnce does not catch
-        /// it.
+        /// Throws when the text does not match T.
         /// </summary>
         public static T parse<T>(string jsonString) {
 

@@ -47,6 +47,12 @@ public class CollectorTests
         using (StandIn(port, folder, 0))
             AssertFailedRun(RunCollector(folder, port), "we accessed the service too much time in one hour");
         AssertFailedRun(RunCollector(folder, port), "can not get the right json response.");
+        File.WriteAllText(Path.Combine(folder, "stations.json"), "[{\"aqi\":\"-\"}]");
+        using (StandIn(port, folder, 10))
+            AssertFailedRun(RunCollector(folder, port), "can not get the right json response.");
+        File.WriteAllText(Path.Combine(folder, "stations.json"), "[{\"aqi\":113,\"time_point\":\"-\"}]");
+        using (StandIn(port, folder, 10))
+            AssertFailedRun(RunCollector(folder, port), "\nError: ");
         Assert.Equal("0\n", Sqlite(folder, "select count(*) from HourData;"));
 
         folder = NewFolder(false);
