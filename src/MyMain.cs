@@ -151,7 +151,7 @@ namespace PM25_in
                     var timeOfThisTimePoint = new TimeSpan(thisTimePoint.Ticks);
                     var dr = timeOfThisTimePoint.Subtract(timeOfMaxTimePoint).Duration();
 
-                    step3_1_InsertSingleStation(sites[i]);
+                    InsertSingleStation(sites[i]);
                     SuccessCount++;
                 }
                 // Reached only when no exception escaped the loop; one such error leaves the
@@ -175,7 +175,7 @@ namespace PM25_in
         /// <summary>
         /// 继续使用oledb接口，使用插入语法插入到hour表，city由程序调用者来控制
         /// </summary>
-        private static void step3_1_InsertSingleStation(site station)
+        private static void InsertSingleStation(site station)
         {
             try
             {
