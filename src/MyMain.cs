@@ -118,7 +118,7 @@ namespace PM25_in
                     OleDbCommand cmd = new OleDbCommand(sqlCommandText, cn);
                     // A null station code is sent as an empty string, so all such sites share one
                     // max(TimePoint) lookup.
-                    cmd.Parameters.AddWithValue("@StationCode", (object)sites[i].station_code ?? "");
+                    cmd.Parameters.AddWithValue("@StationCode", sites[i].station_code ?? "");
                     OleDbDataReader reader = cmd.ExecuteReader();
                     reader.Read();
                     // Default used when the station has no rows yet: max() returns DBNull,
@@ -145,11 +145,6 @@ namespace PM25_in
                     {
                         reader.Close();
                     }
-
-                    /*Get time span between current and max time*/
-                    var timeOfMaxTimePoint = new TimeSpan(maxTimePoint.Ticks);
-                    var timeOfThisTimePoint = new TimeSpan(thisTimePoint.Ticks);
-                    var dr = timeOfThisTimePoint.Subtract(timeOfMaxTimePoint).Duration();
 
                     InsertSingleStation(sites[i]);
                     SuccessCount++;
@@ -181,7 +176,7 @@ namespace PM25_in
             {
                 string sqlCommandText = "insert into HourData(StationCode,AQI,CO,NO2,O3,PM10,PM2_5,SO2,TimePoint) values (?,?,?,?,?,?,?,?,?)";
                 OleDbCommand command = new OleDbCommand(sqlCommandText, cn);
-                command.Parameters.AddWithValue("@StationCode", (object)station.station_code ?? "");
+                command.Parameters.AddWithValue("@StationCode", station.station_code ?? "");
                 command.Parameters.AddWithValue("@AQI", station.aqi);
                 command.Parameters.AddWithValue("@CO", station.co);
                 command.Parameters.AddWithValue("@NO2", station.no2);

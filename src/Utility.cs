@@ -18,8 +18,6 @@ namespace PM25_in
 
             try
             {
-                ASCIIEncoding asciiEncoding = new ASCIIEncoding();
-
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
                 req.Method = "GET";
 
@@ -29,7 +27,7 @@ namespace PM25_in
                     // check only rejects other successful codes.
                     if (res.StatusCode.ToString() != "OK")
                     {
-                        Console.WriteLine(res.StatusDescription.ToString());
+                        Console.WriteLine(res.StatusDescription);
                         return "";
                     }
                     StreamReader reader = new StreamReader(res.GetResponseStream(), Encoding.UTF8);
