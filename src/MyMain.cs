@@ -23,7 +23,7 @@ namespace PM25_in
                 while (DateTime.Now.Ticks < nextTime)
                 {
                     Thread.Sleep(1000);
-                    Console.Write(string.Format("Wait {0} minutes...\r",(nextTime - DateTime.Now.Ticks) /10000000 /60));
+                    Console.Write(string.Format("Wait {0} minutes...\r",(nextTime - DateTime.Now.Ticks) / TimeSpan.TicksPerSecond /60));
                 }
                 Console.WriteLine(string.Format( "{0}\tStart Job", DateTime.Now));
                 runOnce();
